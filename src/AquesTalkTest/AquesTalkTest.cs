@@ -1,0 +1,240 @@
+using System;
+using System.Collections;
+using System.ComponentModel;
+using System.Drawing;
+using System.Security;
+using System.Text;
+using System.Windows.Forms;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+internal struct _SECURITY_ATTRIBUTES
+{
+	internal uint nLength;
+	internal unsafe void* lpSecurityDescriptor;
+	internal int bInheritHandle;
+}
+
+class ThisModule
+{
+	// Methods
+	[System.Security.SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32.dll",
+		CallingConvention = CallingConvention.StdCall,
+		SetLastError = true,
+		EntryPoint = "CloseHandle")]
+	[MethodImplAttribute(MethodImplOptions.Unmanaged)]
+	public unsafe extern static int CloseHandle(void* p0);
+
+	[System.Security.SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32.dll",
+		CallingConvention = CallingConvention.StdCall,
+		SetLastError = true,
+		EntryPoint = "ReleaseMutex")]
+	[MethodImplAttribute(MethodImplOptions.Unmanaged)]
+	public unsafe extern static int ReleaseMutex(void* p0);
+
+	[System.Security.SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32.dll",
+		CallingConvention = CallingConvention.StdCall,
+		SetLastError = true,
+		EntryPoint = "CreateMutexA")]
+	[MethodImplAttribute(MethodImplOptions.Unmanaged)]
+	public unsafe extern static void* CreateMutexA(_SECURITY_ATTRIBUTES* p0,
+		int p1,
+		sbyte* p2);
+
+	[System.Security.SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll",
+		CallingConvention = CallingConvention.Cdecl,
+		SetLastError = true,
+		EntryPoint = "strcpy")]
+	[MethodImplAttribute(MethodImplOptions.Unmanaged)]
+	public unsafe extern static sbyte* strcpy(sbyte* p0,
+		sbyte* p1);
+
+	[System.Security.SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32.dll",
+		CallingConvention = CallingConvention.StdCall,
+		SetLastError = true,
+		EntryPoint = "WaitForSingleObject")]
+	[MethodImplAttribute(MethodImplOptions.Unmanaged)]
+	public unsafe extern static uint WaitForSingleObject(void* p0,
+		uint p1);
+
+	[System.Security.SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt.dll",
+		CallingConvention = CallingConvention.Cdecl,
+		SetLastError = true,
+		EntryPoint = "strlen")]
+	[MethodImplAttribute(MethodImplOptions.Unmanaged)]
+	public unsafe extern static uint strlen(sbyte* p0);
+
+	internal unsafe static void MarshalString(string s, sbyte* strBuf)
+	{
+		sbyte* num = (sbyte*)((void*)Marshal.StringToHGlobalAnsi(s));
+		strcpy(strBuf, num);
+		IntPtr hglobal = new IntPtr((void*)num);
+		Marshal.FreeHGlobal(hglobal);
+	}
+
+	internal static void startGUI()
+	{
+		Application.Run(new StringOut.StringInputForm());
+	}
+
+	internal static void stopGUI()
+	{
+		Application.OpenForms[0].Close();
+	}
+
+	internal unsafe static int GetString(sbyte* @string, int bufferSize)
+	{
+		StringOut.StringInputForm stringInputForm = null;
+
+		if (Application.OpenForms.Count == 0)
+		{
+			return 0;
+		}
+		else
+		{
+			stringInputForm = (StringOut.StringInputForm)Application.OpenForms[0];
+			return stringInputForm.getString(@string, bufferSize);
+		}
+	}
+}
+
+namespace StringOut
+{
+	public class StringInputForm : Form
+	{
+		private unsafe void* mutex;
+		private Button button1;
+		private TextBox textBox1;
+		public static Queue queue1;
+		private Container components;
+		private bool buttonPushed;
+		private string textBuf;
+
+		public unsafe StringInputForm()
+		{
+			bool callSuccessful = false;
+			try
+			{
+				InitializeComponent();
+				queue1 = new Queue();
+				mutex = ThisModule.CreateMutexA((_SECURITY_ATTRIBUTES*)null, 0, (sbyte*)null);
+
+				callSuccessful = true;
+			}
+			finally
+			{
+				if (!callSuccessful)
+				{
+					base.Dispose(true);
+				}
+			}
+		}
+
+		private unsafe void ReleaseResources()
+		{
+			if (components != null)
+			{
+				IDisposable disposable = components;
+				if (disposable != null)
+				{
+					disposable.Dispose();
+				}
+			}
+			ThisModule.CloseHandle(mutex);
+		}
+
+		private unsafe void MarshalString(string s, sbyte* strBuf)
+		{
+			sbyte* num = (sbyte*)((void*)Marshal.StringToHGlobalAnsi(s));
+			ThisModule.strcpy(strBuf, num);
+			IntPtr hglobal = new IntPtr((void*)num);
+			Marshal.FreeHGlobal(hglobal);
+		}
+
+		public unsafe int getString(sbyte* strbuf, int size)
+		{
+			string s = null;
+			ThisModule.WaitForSingleObject(mutex, uint.MaxValue);
+			if (buttonPushed)
+			{
+				s = textBuf;
+				while (size > 0 && s.Length > 0 && Encoding.Default.GetByteCount(s) >= size)
+				{
+					s = s.Substring(0, s.Length - 1);
+				}
+				MarshalString(s, strbuf);
+				ThisModule.ReleaseMutex(mutex);
+				buttonPushed = false;
+				return (int)(ThisModule.strlen(strbuf) + 1);
+			}
+			else
+			{
+				ThisModule.ReleaseMutex(mutex);
+				return 0;
+			}
+		}
+
+		private void InitializeComponent()
+		{
+			button1 = new Button();
+			textBox1 = new TextBox();
+			base.SuspendLayout();
+			button1.Location = new Point(197, 10);
+			button1.Name = "button1";
+			button1.Size = new Size(75, 23);
+			button1.TabIndex = 0;
+			button1.Text = "Submit(&S)";
+			button1.UseVisualStyleBackColor = true;
+			button1.Click += button1_Click;
+			textBox1.Location = new Point(12, 12);
+			textBox1.Name = "textBox1";
+			textBox1.Size = new Size(179, 19);
+			textBox1.TabIndex = 1;
+			base.AutoScaleDimensions = new SizeF(6f, 12f);
+			base.AutoScaleMode = AutoScaleMode.Font;
+			base.ClientSize = new Size(284, 50);
+			ControlBox = false;
+			base.Controls.Add(textBox1);
+			base.Controls.Add(button1);
+			base.Name = "StringInputForm";
+			base.Text = "StringInputForm";
+			base.ResumeLayout(false);
+			base.PerformLayout();
+			buttonPushed = false;
+			textBuf = "";
+		}
+
+		private unsafe void button1_Click(object sender, EventArgs e)
+		{
+			ThisModule.WaitForSingleObject(mutex, uint.MaxValue);
+			buttonPushed = true;
+			textBuf = textBox1.Text;
+			ThisModule.ReleaseMutex(mutex);
+		}
+
+		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		{
+			if (disposing)
+			{
+				try
+				{
+					ReleaseResources();
+				}
+				finally
+				{
+					base.Dispose(true);
+				}
+			}
+			else
+			{
+				base.Dispose(false);
+			}
+		}
+	}
+}
