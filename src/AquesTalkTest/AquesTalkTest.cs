@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Security;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -76,6 +77,22 @@ class ThisModule
 		strcpy(strBuf, num);
 		IntPtr hglobal = new IntPtr((void*)num);
 		Marshal.FreeHGlobal(hglobal);
+	}
+
+	internal unsafe static void Main()
+	{
+		new Thread(startGUI).Start();
+		sbyte* buf = stackalloc sbyte[1024];
+		int length;
+		while ((length = GetString(buf, 1024)) != 1)
+		{
+			if (length > 0)
+			{
+				Console.WriteLine(new string(buf));
+			}
+			Thread.Sleep(100);
+		}
+		stopGUI();
 	}
 
 	internal static void startGUI()
