@@ -16,10 +16,15 @@ public unsafe class AquesTalkTestTests
 		}
 	}
 
-	private static void Submit(string text)
+	private static Form WaitForForm()
 	{
 		WaitUntil(() => Application.OpenForms.Count > 0 && Application.OpenForms[0].IsHandleCreated);
-		Form form = Application.OpenForms[0];
+		return Application.OpenForms[0];
+	}
+
+	private static void Submit(string text)
+	{
+		Form form = WaitForForm();
 		form.Invoke((MethodInvoker)delegate
 		{
 			form.Controls["textBox1"].Text = text;
@@ -46,8 +51,7 @@ public unsafe class AquesTalkTestTests
 	public void StartGUIOpensInputWindow()
 	{
 		Thread gui = StartGUI();
-		WaitUntil(() => Application.OpenForms.Count > 0);
-		Form form = Application.OpenForms[0];
+		Form form = WaitForForm();
 		Assert.Equal("StringInputForm", form.Text);
 		Assert.False(form.ControlBox);
 		Assert.IsType<TextBox>(form.Controls["textBox1"]);
