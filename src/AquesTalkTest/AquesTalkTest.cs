@@ -25,7 +25,7 @@ class ThisModule
 		SetLastError = true,
 		EntryPoint = "CloseHandle")]
 	[MethodImplAttribute(MethodImplOptions.Unmanaged)]
-	public unsafe extern static int CloseHandle(void* p0);
+	public unsafe extern static int CloseHandle(void* hObject);
 
 	[System.Security.SuppressUnmanagedCodeSecurity]
 	[DllImport("kernel32.dll",
@@ -33,7 +33,7 @@ class ThisModule
 		SetLastError = true,
 		EntryPoint = "ReleaseMutex")]
 	[MethodImplAttribute(MethodImplOptions.Unmanaged)]
-	public unsafe extern static int ReleaseMutex(void* p0);
+	public unsafe extern static int ReleaseMutex(void* hMutex);
 
 	[System.Security.SuppressUnmanagedCodeSecurity]
 	[DllImport("kernel32.dll",
@@ -41,9 +41,9 @@ class ThisModule
 		SetLastError = true,
 		EntryPoint = "CreateMutexA")]
 	[MethodImplAttribute(MethodImplOptions.Unmanaged)]
-	public unsafe extern static void* CreateMutexA(_SECURITY_ATTRIBUTES* p0,
-		int p1,
-		sbyte* p2);
+	public unsafe extern static void* CreateMutexA(_SECURITY_ATTRIBUTES* lpMutexAttributes,
+		int bInitialOwner,
+		sbyte* lpName);
 
 	[System.Security.SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcrt.dll",
@@ -51,8 +51,8 @@ class ThisModule
 		SetLastError = true,
 		EntryPoint = "strcpy")]
 	[MethodImplAttribute(MethodImplOptions.Unmanaged)]
-	public unsafe extern static sbyte* strcpy(sbyte* p0,
-		sbyte* p1);
+	public unsafe extern static sbyte* strcpy(sbyte* strDestination,
+		sbyte* strSource);
 
 	[System.Security.SuppressUnmanagedCodeSecurity]
 	[DllImport("kernel32.dll",
@@ -60,8 +60,8 @@ class ThisModule
 		SetLastError = true,
 		EntryPoint = "WaitForSingleObject")]
 	[MethodImplAttribute(MethodImplOptions.Unmanaged)]
-	public unsafe extern static uint WaitForSingleObject(void* p0,
-		uint p1);
+	public unsafe extern static uint WaitForSingleObject(void* hHandle,
+		uint dwMilliseconds);
 
 	[System.Security.SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcrt.dll",
@@ -69,13 +69,13 @@ class ThisModule
 		SetLastError = true,
 		EntryPoint = "strlen")]
 	[MethodImplAttribute(MethodImplOptions.Unmanaged)]
-	public unsafe extern static uint strlen(sbyte* p0);
+	public unsafe extern static uint strlen(sbyte* str);
 
 	internal unsafe static void MarshalString(string s, sbyte* strBuf)
 	{
-		sbyte* num = (sbyte*)((void*)Marshal.StringToHGlobalAnsi(s));
-		strcpy(strBuf, num);
-		IntPtr hglobal = new IntPtr((void*)num);
+		sbyte* ansiString = (sbyte*)((void*)Marshal.StringToHGlobalAnsi(s));
+		strcpy(strBuf, ansiString);
+		IntPtr hglobal = new IntPtr((void*)ansiString);
 		Marshal.FreeHGlobal(hglobal);
 	}
 
@@ -105,7 +105,7 @@ class ThisModule
 		Application.OpenForms[0].Close();
 	}
 
-	internal unsafe static int GetString(sbyte* @string, int bufferSize)
+	internal unsafe static int GetString(sbyte* strbuf, int bufferSize)
 	{
 		StringOut.StringInputForm stringInputForm = null;
 
@@ -116,7 +116,7 @@ class ThisModule
 		else
 		{
 			stringInputForm = (StringOut.StringInputForm)Application.OpenForms[0];
-			return stringInputForm.getString(@string, bufferSize);
+			return stringInputForm.getString(strbuf, bufferSize);
 		}
 	}
 }
@@ -168,9 +168,9 @@ namespace StringOut
 
 		private unsafe void MarshalString(string s, sbyte* strBuf)
 		{
-			sbyte* num = (sbyte*)((void*)Marshal.StringToHGlobalAnsi(s));
-			ThisModule.strcpy(strBuf, num);
-			IntPtr hglobal = new IntPtr((void*)num);
+			sbyte* ansiString = (sbyte*)((void*)Marshal.StringToHGlobalAnsi(s));
+			ThisModule.strcpy(strBuf, ansiString);
+			IntPtr hglobal = new IntPtr((void*)ansiString);
 			Marshal.FreeHGlobal(hglobal);
 		}
 
