@@ -73,10 +73,9 @@ class ThisModule
 
 	internal unsafe static void MarshalString(string s, sbyte* strBuf)
 	{
-		sbyte* ansiString = (sbyte*)((void*)Marshal.StringToHGlobalAnsi(s));
+		sbyte* ansiString = (sbyte*)Marshal.StringToHGlobalAnsi(s);
 		strcpy(strBuf, ansiString);
-		IntPtr hglobal = new IntPtr((void*)ansiString);
-		Marshal.FreeHGlobal(hglobal);
+		Marshal.FreeHGlobal((IntPtr)ansiString);
 	}
 
 	internal unsafe static void Main()
@@ -107,16 +106,13 @@ class ThisModule
 
 	internal unsafe static int GetString(sbyte* strbuf, int bufferSize)
 	{
-		StringOut.StringInputForm stringInputForm = null;
-
 		if (Application.OpenForms.Count == 0)
 		{
 			return 0;
 		}
 		else
 		{
-			stringInputForm = (StringOut.StringInputForm)Application.OpenForms[0];
-			return stringInputForm.getString(strbuf, bufferSize);
+			return ((StringOut.StringInputForm)Application.OpenForms[0]).getString(strbuf, bufferSize);
 		}
 	}
 }
@@ -140,7 +136,7 @@ namespace StringOut
 			{
 				InitializeComponent();
 				queue1 = new Queue();
-				mutex = ThisModule.CreateMutexA((_SECURITY_ATTRIBUTES*)null, 0, (sbyte*)null);
+				mutex = ThisModule.CreateMutexA(null, 0, null);
 
 				callSuccessful = true;
 			}
@@ -157,21 +153,16 @@ namespace StringOut
 		{
 			if (components != null)
 			{
-				IDisposable disposable = components;
-				if (disposable != null)
-				{
-					disposable.Dispose();
-				}
+				components.Dispose();
 			}
 			ThisModule.CloseHandle(mutex);
 		}
 
 		private unsafe void MarshalString(string s, sbyte* strBuf)
 		{
-			sbyte* ansiString = (sbyte*)((void*)Marshal.StringToHGlobalAnsi(s));
+			sbyte* ansiString = (sbyte*)Marshal.StringToHGlobalAnsi(s);
 			ThisModule.strcpy(strBuf, ansiString);
-			IntPtr hglobal = new IntPtr((void*)ansiString);
-			Marshal.FreeHGlobal(hglobal);
+			Marshal.FreeHGlobal((IntPtr)ansiString);
 		}
 
 		public unsafe int getString(sbyte* strbuf, int size)
